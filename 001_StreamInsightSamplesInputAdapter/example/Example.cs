@@ -31,13 +31,7 @@ namespace StreamInsight.Samples.InputAdapters.DataSimulator.Example
 
                 foreach (EventShape shape in new[] { EventShape.Point, EventShape.Edge, EventShape.Interval })
                 {
-                    var tracerConfig = new TracerConfig
-                    {
-                        DisplayCtiEvents = true,
-                        SingleLine = true,
-                        TraceName = shape.ToString(),
-                        TracerKind = TracerKind.Trace
-                    };
+                    var tracerConfig = new TracerConfig { DisplayCtiEvents = true, SingleLine = true, TraceName = shape.ToString() };
                     var query = CepStream<Reading>.Create("input", typeof(SimulatedDataInputFactory), config, shape)
                         .ToQuery(application, shape + "Query", string.Empty, typeof(TracerFactory), tracerConfig, shape,
                                  StreamEventOrder.FullyOrdered);

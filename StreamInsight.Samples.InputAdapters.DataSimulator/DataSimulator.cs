@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Threading;
 using Microsoft.ComplexEventProcessing;
 using Microsoft.ComplexEventProcessing.Adapters;
@@ -33,8 +32,6 @@ namespace StreamInsight.Samples.InputAdapters.DataSimulator
         {
             PointEvent<TPayload> evt = null;
             EnqueueOperationResult enqueueResult = EnqueueOperationResult.Full;
-
-            Random random = new Random();
 
             while (true)
             {
@@ -107,7 +104,6 @@ namespace StreamInsight.Samples.InputAdapters.DataSimulator
             EdgeEvent<TPayload> evt = null;
             EnqueueOperationResult enqueueResult = EnqueueOperationResult.Full;
 
-            Random random = new Random();
             DateTimeOffset lastStartTime = default(DateTimeOffset);
             TPayload lastPayload = default(TPayload);
             // The state is reset on every Start or Resume, so a run never begins with an End edge.
@@ -200,8 +196,6 @@ namespace StreamInsight.Samples.InputAdapters.DataSimulator
             IntervalEvent<TPayload> evt = null;
             EnqueueOperationResult enqueueResult = EnqueueOperationResult.Full;
 
-            Random random = new Random();
-
             while (true)
             {
                 // Check for a Stop input adapter command from the server.
@@ -284,7 +278,7 @@ namespace StreamInsight.Samples.InputAdapters.DataSimulator
         public AdapterAdvanceTimeSettings DeclareAdvanceTimeProperties<TPayload>(SimulatedDataInputConfig configInfo, EventShape eventShape)
         {
             return new AdapterAdvanceTimeSettings(
-                new AdvanceTimeGenerationSettings(configInfo.CtiFrequency, TimeSpan.FromSeconds(0)),
+                new AdvanceTimeGenerationSettings(configInfo.CtiFrequency, TimeSpan.Zero),
                 AdvanceTimePolicy.Adjust);
         }
 

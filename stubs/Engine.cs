@@ -60,11 +60,13 @@ namespace Microsoft.ComplexEventProcessing
     // An adapter factory type bound to a payload type, a configuration and an event shape.
     internal sealed record Binding(Type FactoryType, Type PayloadType, object Config, EventShape Shape)
     {
-        // Calls a new factory's method of the given generic interface; null where the factory lacks it.
+        private object _factory;
+
+        // Calls the factory's method of the given generic interface; null where the factory lacks it.
         internal object Call(Type factoryInterface, string method)
         {
             return FactoryType.GetInterface(factoryInterface.Name)?.GetMethod(method)
-                .MakeGenericMethod(PayloadType).Invoke(Activator.CreateInstance(FactoryType), new[] { Config, Shape });
+                .MakeGenericMethod(PayloadType).Invoke(_factory ??= Activator.CreateInstance(FactoryType), new[] { Config, Shape });
         }
     }
 
